@@ -104,6 +104,12 @@ namespace EventLogMonitor.Tests
 			return udp;
 		}
 
+		public static string Receive(UdpClient udp)
+		{
+			IPEndPoint from = null;
+			return System.Text.Encoding.Default.GetString(udp.Receive(ref from));
+		}
+
 		public static Process Start(string file, string arguments)
 		{
 			ProcessStartInfo info = new ProcessStartInfo(file, arguments)

@@ -160,14 +160,12 @@ namespace EventLogMonitor.Tests
 				try
 				{
 					Host.Write("TestApp", "disk full", 1000);
-					IPEndPoint from = null;
 					for (int i = 0; i < 2; i++)
 					{
-						string packet = Encoding.Default.GetString(udp.Receive(ref from));
-						Assert.Matches(@"^1:\d+:monitor:box:532512:source=TestApp, .*EventID=1000\r\ndisk full$", packet);
+						Assert.Matches(@"^1:\d+:monitor:box:532512:source=TestApp, .*EventID=1000\r\ndisk full$", Host.Receive(udp));
 					}
 					udp.Client.ReceiveTimeout = 1500;
-					Assert.Throws<SocketException>(() => udp.Receive(ref from));
+					Assert.Throws<SocketException>(() => Host.Receive(udp));
 				}
 				finally
 				{

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using Xunit;
 
 namespace EventLogMonitor.Tests
@@ -22,12 +20,6 @@ namespace EventLogMonitor.Tests
 			Host.Set(@"IPMsg\distList", "127.0.0.1", port);
 		}
 
-		static string Receive(UdpClient udp)
-		{
-			IPEndPoint from = null;
-			return Encoding.Default.GetString(udp.Receive(ref from));
-		}
-
 		[Fact]
 		public void FilterDetectsMatchingEntriesOfOtherSourcesOnly()
 		{
@@ -43,11 +35,11 @@ namespace EventLogMonitor.Tests
 					Host.Write(sEventLogMonitor.sourceName, "own entry", 1000);
 					Host.Write("TestApp", "other id", 999);
 					Host.Write("TestApp", "matching", 1000);
-					Assert.EndsWith("\r\nmatching", Receive(udp));
+					Assert.EndsWith("\r\nmatching", Host.Receive(udp));
 					Assert.True(Host.Until(() => Host.LoggedCount("Detect\r\nSource=TestApp, EventID=1000") == 1
 						&& Host.LoggedCount("NoDetect\r\nSource=TestApp, EventID=999") == 1));
 					udp.Client.ReceiveTimeout = 1500;
-					Assert.Throws<SocketException>(() => Receive(udp));
+					Assert.Throws<SocketException>(() => Host.Receive(udp));
 					Assert.Equal(1, Host.LoggedCount("Detect"));
 					Assert.Equal(1, Host.LoggedCount("NoDetect"));
 				}
@@ -76,9 +68,9 @@ namespace EventLogMonitor.Tests
 				try
 				{
 					Host.Write("TestApp", "matching", 1000);
-					Assert.Contains(":now:", Receive(udp));
+					Assert.Contains(":now:", Host.Receive(udp));
 					udp.Client.ReceiveTimeout = 1500;
-					Assert.Throws<SocketException>(() => Receive(udp));
+					Assert.Throws<SocketException>(() => Host.Receive(udp));
 					Assert.Equal(1, Host.LoggedCount("Detect"));
 				}
 				finally
