@@ -88,22 +88,28 @@ namespace EventLogMonitor.Tests
 			Host.Set("SMTP", "smtpport", ((IPEndPoint)listener.LocalEndpoint).Port);
 			Host.Set(@"SMTP\distList", "admin", "admin@localhost");
 			Host.Set(@"SMTP\distList", "nobody", "nobody");
-			Task<string> mail = Task.Run(() => ReceiveOneMail(listener));
+			// A busy server: it answers no mail until both entries are detected, so the second
+			// alert comes while the first mail is still being sent.
+			Task<string[]> mails = Task.Run(() => Host.Until(() => Host.LoggedCount("Detect") == 2, 5000)
+				? new[] { ReceiveOneMail(listener), ReceiveOneMail(listener) } : null);
 			sEventLogMonitor monitor = new sEventLogMonitor();
 			monitor.Start();
 			try
 			{
 				Host.Write("TestApp", "disk full", 1000);
-				Assert.True(mail.Wait(20000));
+				Host.Write("TestApp", "disk full 2", 1000);
+				Assert.True(mails.Wait(30000));
 			}
 			finally
 			{
 				monitor.Close();
 				listener.Stop();
 			}
-			string[] rcpt = mail.Result.Split('\n').Where(l => l.StartsWith("RCPT TO:")).ToArray();
+			Assert.NotNull(mails.Result);
+			string[] rcpt = mails.Result[0].Split('\n').Where(l => l.StartsWith("RCPT TO:")).ToArray();
 			Assert.Equal(new[] { "RCPT TO:<admin@localhost>" }, rcpt);
-			Assert.Contains("source=TestApp, Category=(0), CategoryNumber=0, EventID=1000\ndisk full\n.\n", mail.Result);
+			Assert.Contains("source=TestApp, Category=(0), CategoryNumber=0, EventID=1000\ndisk full\n.\n", mails.Result[0]);
+			Assert.Contains("\ndisk full 2\n.\n", mails.Result[1]);
 		}
 
 		// Just the replies that one mail needs; returns what the client sent, lines ending in "\n".

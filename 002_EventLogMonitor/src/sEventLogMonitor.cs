@@ -459,6 +459,7 @@ namespace EventLogMonitor {
 		string RealSubject = null;
 		MailAddress MailFrom = null;
 		MailAddressCollection DistList = null;
+		Task LastSend = Task.CompletedTask;
 
 
 		Encoding Encoding;
@@ -630,8 +631,10 @@ namespace EventLogMonitor {
 				view.TransferEncoding = System.Net.Mime.TransferEncoding.SevenBit;
 				message.AlternateViews.Add(view);
 
-				string senderID = "";
-				SmtpClient.SendAsync(message, senderID);
+				// 送信中のSmtpClientは次の送信を受け付けないので、前の送信が終わってから送る
+				lock(SmtpClient) {
+					LastSend = LastSend.ContinueWith(t => { using(message) { SmtpClient.Send(message); } });
+				}
 				}
 			}
 		}
