@@ -51,7 +51,7 @@ namespace EventLogMonitor.Tests
 		}
 
 		[Fact]
-		public void FromLaterThanNowStopsAlerts()
+		public void FromLaterThanNowStopsAlertsUnlessToIsEarlierStill()
 		{
 			int port;
 			using (UdpClient udp = Host.Udp(out port))
@@ -63,20 +63,28 @@ namespace EventLogMonitor.Tests
 				SetIPMsgAlert("now", port);
 				Host.Set("", "From", "00:00:00");
 				sEventLogMonitor now = new sEventLogMonitor();
+				// A window over midnight that holds all but the two minutes before now.
+				SetIPMsgAlert("overnight", port);
+				Host.Set("", "From", DateTime.Now.AddMinutes(-1).ToString("HH:mm:ss"));
+				Host.Set("", "To", DateTime.Now.AddMinutes(-2).ToString("HH:mm:ss"));
+				sEventLogMonitor overnight = new sEventLogMonitor();
 				late.Start();
 				now.Start();
+				overnight.Start();
 				try
 				{
 					Host.Write("TestApp", "matching", 1000);
-					Assert.Contains(":now:", Host.Receive(udp));
+					string[] senders = { Host.Receive(udp).Split(':')[2], Host.Receive(udp).Split(':')[2] };
+					Assert.Equal(new[] { "now", "overnight" }, senders.OrderBy(n => n));
 					udp.Client.ReceiveTimeout = 1500;
 					Assert.Throws<SocketException>(() => Host.Receive(udp));
-					Assert.Equal(1, Host.LoggedCount("Detect"));
+					Assert.Equal(2, Host.LoggedCount("Detect"));
 				}
 				finally
 				{
 					late.Close();
 					now.Close();
+					overnight.Close();
 				}
 			}
 		}

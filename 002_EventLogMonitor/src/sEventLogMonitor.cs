@@ -241,8 +241,12 @@ namespace EventLogMonitor {
 			DateTime currentDateTime = DateTime.Now;
 
 			bool bCheck = IsCheck(FromDateTime, currentDateTime, FromDateTimeStr);
-			if(bCheck) {
-				bCheck = IsCheck(currentDateTime, ToDateTime, ToDateTimeStr);
+			bool bCheckTo = IsCheck(currentDateTime, ToDateTime, ToDateTimeStr);
+			if(0<FromDateTimeStr.Length && !IsCheck(FromDateTime, ToDateTime, ToDateTimeStr)) {
+				// ToがFromより前なら日付をまたぐ時間帯なので、どちらかを満たせばよい
+				bCheck = bCheck || bCheckTo;
+			} else {
+				bCheck = bCheck && bCheckTo;
 			}
 			if(bCheck) {
 				// 自分が発生させたログをさらに分析しないように
