@@ -36,6 +36,7 @@ namespace Plugin.AlertToXML
 						this.FileName = RegPath;
 						Ret = true;
 					}
+					key.Close();
 				}
 
 			}
@@ -58,17 +59,20 @@ namespace Plugin.AlertToXML
 			{
 				try
 				{
-					// The file is reopened for every entry, and any write failure is dropped
-					// silently.
-					w = new System.IO.StreamWriter(new System.IO.FileStream(this.FileName
+					// The file is reopened for every entry, and closed even when a write fails;
+					// a failure is logged.
+					using (w = new System.IO.StreamWriter(new System.IO.FileStream(this.FileName
 						, System.IO.FileMode.Append
-						, System.IO.FileAccess.Write));
-					w.WriteLine(str);
-					w.Flush();
-					w.Close();
+						, System.IO.FileAccess.Write)))
+					{
+						w.WriteLine(str);
+						w.Flush();
+					}
 				}
-				catch (System.Exception)
+				catch (System.Exception ex)
 				{
+					System.Diagnostics.EventLog.WriteEntry("sEventLogMonitor", "Error:" + ex.ToString()
+						, System.Diagnostics.EventLogEntryType.Error, 1);
 				}
 			}
 		}

@@ -110,9 +110,13 @@ namespace EventLogMonitor {
 														}
 													}
 												}
-												catch {}
+												catch(Exception ex) {
+													EventLog.WriteEntry(sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+												}
 											}
-										} catch {}
+										} catch(Exception ex) {
+											EventLog.WriteEntry(sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+										}
 									}
 								}
 							} else {
@@ -171,7 +175,9 @@ namespace EventLogMonitor {
 						}
 					}
 				}
-			} catch {}
+			} catch(Exception ex) {
+				EventLog.WriteEntry(sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+			}
 			if(l_key != null) {
 				try {
 					l_key.Close();
@@ -374,6 +380,11 @@ namespace EventLogMonitor {
 					}
 				} catch(Exception ex) {
 					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+				}
+				if(l_key != null) {
+					try {
+						l_key.Close();
+					} catch {}
 				}
 				if (filterList == null || filterList.Count == 0) {
 					// フィルタ条件がない場合
@@ -786,10 +797,21 @@ namespace EventLogMonitor {
 							if(0 < DistList.Count) {
 								bRet = true;
 							}
+
+							if(l_key2 != null) {
+								try {
+									l_key2.Close();
+								} catch {}
+							}
 						}
 					}
 				} catch(Exception ex) {
 					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+				}
+				if(l_key != null) {
+					try {
+						l_key.Close();
+					} catch {}
 				}
 				if (DistList == null || DistList.Count == 0) {
 					// 送信先がない場合
@@ -802,16 +824,18 @@ namespace EventLogMonitor {
 
 		public override void Message(string str) {
 			string mes = str;
-			mes = "1:" + (packetNo++) + ":" + name + ":" + pcname + ":532512:" + mes;
+			lock(this) {
+				mes = "1:" + (packetNo++) + ":" + name + ":" + pcname + ":532512:" + mes;
+			}
 
 			byte[] hako = System.Text.Encoding.Default.GetBytes(mes);
 
 			Task.Factory.StartNew(() => {
 				DistList.AsParallel().ForAll(obj => {
-					UdpClient cls = new UdpClient();
-
-					for (Int32 i = 0; i < SendCount; i++) {
-						cls.Send(hako, hako.Length, obj);
+					using(UdpClient cls = new UdpClient()) {
+						for (Int32 i = 0; i < SendCount; i++) {
+							cls.Send(hako, hako.Length, obj);
+						}
 					}
 				});
 			});
