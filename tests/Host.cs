@@ -24,7 +24,7 @@ namespace EventLogMonitor.Tests
 		public static readonly string Exe = typeof(sEventLogMonitor).Assembly.Location;
 		// The add-in's own build folder, of the same configuration as this test build.
 		public static readonly string AddInFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-			"..", "..", "..", "..", "001_PluginAlertToXML", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48"));
+			"..", "..", "..", "..", "Plugin.AlertToXML", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48"));
 
 		static Host()
 		{
