@@ -68,7 +68,7 @@ namespace EventLogMonitor {
 				string keyName = "Software\\sEventLogMonitor";
 				l_key = Registry.LocalMachine.OpenSubKey(keyName);
 				if(l_key == null) {
-					EventLog.WriteEntry(sourceName, "No Registry(" + keyName + ")", EventLogEntryType.Error, 0);
+					EventLog.WriteEntry(sourceName, "No Registry(" + keyName + ")", EventLogEntryType.Error, (int)EventLogIdEnum.RegistryReadError);
 				} else {
 					{
 						GetDateTime("From", l_key, ref FromDateTimeStr, ref FromDateTime);
@@ -86,7 +86,7 @@ namespace EventLogMonitor {
 						string pluginPath = (string)l_key.GetValue("Plugin", "");
 						if(pluginPath != null && pluginPath != string.Empty && 0<pluginPath.Length) {
 							if(System.IO.Directory.Exists (pluginPath) == true) {
-								EventLog.WriteEntry(sourceName, "PluginLoad From " + pluginPath, EventLogEntryType.Information, 6);
+								EventLog.WriteEntry(sourceName, "PluginLoad From " + pluginPath, EventLogEntryType.Information, (int)EventLogIdEnum.PluginLoad);
 								string extPlugin = ".dll";
 								string[] files = System.IO.Directory.GetFiles (pluginPath, "*" + extPlugin);
 								foreach(string pluginFile in files) {
@@ -101,29 +101,29 @@ namespace EventLogMonitor {
 														if(t.GetInterface(typeof(IAlertMethodImpl).FullName) != null) {
 															AlertPluginList.Add((IAlertMethodImpl)(SampleAssembly.CreateInstance(t.FullName)));
 
-															EventLog.WriteEntry(sourceName, "(AlertMethod)PluginLoad From " + pluginFile, EventLogEntryType.Information, 7);
+															EventLog.WriteEntry(sourceName, "(AlertMethod)PluginLoad From " + pluginFile, EventLogEntryType.Information, (int)EventLogIdEnum.PluginLoadFromDLL);
 														}
 														if(t.GetInterface(typeof(IEventFilterImpl).FullName) != null) {
 															FilterPluginList.Add((IEventFilterImpl)(SampleAssembly.CreateInstance(t.FullName)));
 
-															EventLog.WriteEntry(sourceName, "(EventFilter)PluginLoad From " + pluginFile, EventLogEntryType.Information, 7);
+															EventLog.WriteEntry(sourceName, "(EventFilter)PluginLoad From " + pluginFile, EventLogEntryType.Information, (int)EventLogIdEnum.PluginLoadFromDLL);
 														}
 													}
 												}
 												catch(Exception ex) {
-													EventLog.WriteEntry(sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+													EventLog.WriteEntry(sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, (int)EventLogIdEnum.ReadException);
 												}
 											}
 										} catch(Exception ex) {
-											EventLog.WriteEntry(sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+											EventLog.WriteEntry(sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, (int)EventLogIdEnum.ReadException);
 										}
 									}
 								}
 							} else {
-								EventLog.WriteEntry(sourceName, "PluginLoadPath is not Folder (" + pluginPath + ")", EventLogEntryType.Error, 6);
+								EventLog.WriteEntry(sourceName, "PluginLoadPath is not Folder (" + pluginPath + ")", EventLogEntryType.Error, (int)EventLogIdEnum.PluginLoad);
 							}
 						} else {
-							EventLog.WriteEntry(sourceName, "NoPluginLoad", EventLogEntryType.Information, 6);
+							EventLog.WriteEntry(sourceName, "NoPluginLoad", EventLogEntryType.Information, (int)EventLogIdEnum.PluginLoad);
 						}
 					}
 
@@ -176,7 +176,7 @@ namespace EventLogMonitor {
 					}
 				}
 			} catch(Exception ex) {
-				EventLog.WriteEntry(sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+				EventLog.WriteEntry(sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, (int)EventLogIdEnum.ReadException);
 			}
 			if(l_key != null) {
 				try {
@@ -222,12 +222,12 @@ namespace EventLogMonitor {
 							}
 
 
-							EventLog.WriteEntry(sourceName, configurationStr, EventLogEntryType.Information, 3);
+							EventLog.WriteEntry(sourceName, configurationStr, EventLogEntryType.Information, (int)EventLogIdEnum.StartMessage);
 						} else {
-							EventLog.WriteEntry(sourceName, "No EventFilter", EventLogEntryType.Error, 2);
+							EventLog.WriteEntry(sourceName, "No EventFilter", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
 						}
 					} else {
-						EventLog.WriteEntry(sourceName, "No AlertMethod", EventLogEntryType.Error, 2);
+						EventLog.WriteEntry(sourceName, "No AlertMethod", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
 					}
 				}
 			}
@@ -270,10 +270,10 @@ namespace EventLogMonitor {
 						AlertList.AsParallel().ForAll(obj => obj.Message(e));
 						
 						str = "Detect";
-						logId = 4;
+						logId = (int)EventLogIdEnum.DetectEventLog;
 					} else {
 						str = "NoDetect";
-						logId = 5;
+						logId = (int)EventLogIdEnum.DetectEventLogThrough;
 					}
 					bool bWriteLog = false;
 					if(IsVerbose) {
@@ -304,7 +304,7 @@ namespace EventLogMonitor {
 						tmpEventLog.EntryWritten += new EntryWrittenEventHandler (EventLog_EntryWritten);
 						myEventLogList.Add(tmpEventLog);
 					} catch {
-						EventLog.WriteEntry(sourceName, "NotFoundEventlog : " + TagetEventlogList[i], EventLogEntryType.Error, 10);
+						EventLog.WriteEntry(sourceName, "NotFoundEventlog : " + TagetEventlogList[i], EventLogEntryType.Error, (int)EventLogIdEnum.NotFoundEventLog);
 					}
 				}
 			}
@@ -365,7 +365,7 @@ namespace EventLogMonitor {
 					string keyName = "Software\\sEventLogMonitor\\" + ((EventFilterEnum)EventFilterEnum.SimpleFilter).ToString();
 					l_key = Registry.LocalMachine.OpenSubKey(keyName);
 					if(l_key == null) {
-						EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(" + keyName + ")", EventLogEntryType.Error, 0);
+						EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(" + keyName + ")", EventLogEntryType.Error, (int)EventLogIdEnum.RegistryReadError);
 					} else {
 						filterList = new Dictionary<string, long>();
 
@@ -379,7 +379,7 @@ namespace EventLogMonitor {
 						bRet = true;
 					}
 				} catch(Exception ex) {
-					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, (int)EventLogIdEnum.ReadException);
 				}
 				if(l_key != null) {
 					try {
@@ -388,7 +388,7 @@ namespace EventLogMonitor {
 				}
 				if (filterList == null || filterList.Count == 0) {
 					// フィルタ条件がない場合
-					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + ((EventFilterEnum)EventFilterEnum.SimpleFilter).ToString() + ")", EventLogEntryType.Error, 2);
+					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + ((EventFilterEnum)EventFilterEnum.SimpleFilter).ToString() + ")", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
 					bRet = false;
 				}
 			}
@@ -491,7 +491,7 @@ namespace EventLogMonitor {
 					l_key = Registry.LocalMachine.OpenSubKey(keyName);
 
 					if(l_key == null) {
-						EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(" + keyName + ")", EventLogEntryType.Error, 0);
+						EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(" + keyName + ")", EventLogEntryType.Error, (int)EventLogIdEnum.RegistryReadError);
 					} else {
 						{
 							string encodingStr = (string)l_key.GetValue(regEncoding, DefaultEncoding);
@@ -532,7 +532,7 @@ namespace EventLogMonitor {
 											SmtpClient.ClientCertificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(certFile));
 										}
 									} catch(Exception e) {
-										EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: CertError (" + e.ToString () + ")", EventLogEntryType.Error, 11);
+										EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: CertError (" + e.ToString () + ")", EventLogEntryType.Error, (int)EventLogIdEnum.CertificationError);
 									}
 								}
 
@@ -572,7 +572,7 @@ namespace EventLogMonitor {
 							DistList = new MailAddressCollection();
 							RegistryKey l_key2 = l_key.OpenSubKey(regDistList);
 							if(l_key2 == null) {
-								EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(RCPT list)(" + regDistList + ")", EventLogEntryType.Error, 0);
+								EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(RCPT list)(" + regDistList + ")", EventLogEntryType.Error, (int)EventLogIdEnum.RegistryReadError);
 							} else {
 								string valueStr;
 								foreach(string s1 in l_key2.GetValueNames()) {
@@ -601,7 +601,7 @@ namespace EventLogMonitor {
 						}
 					}
 				} catch(Exception ex) {
-					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, (int)EventLogIdEnum.ReadException);
 				}
 				if(l_key != null) {
 					try {
@@ -610,7 +610,7 @@ namespace EventLogMonitor {
 				}
 				if (DistList == null || DistList.Count == 0) {
 					// 送信先がない場合
-					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + ((AlertMethodEnum)AlertMethodEnum.SMTP).ToString() + ")", EventLogEntryType.Error, 2);
+					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + ((AlertMethodEnum)AlertMethodEnum.SMTP).ToString() + ")", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
 					bRet = false;
 				}
 			}
@@ -763,7 +763,7 @@ namespace EventLogMonitor {
 					l_key = Registry.LocalMachine.OpenSubKey(keyName);
 
 					if(l_key == null) {
-						EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(" + keyName + ")", EventLogEntryType.Error, 0);
+						EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(" + keyName + ")", EventLogEntryType.Error, (int)EventLogIdEnum.RegistryReadError);
 					} else {
 						pcname = (string)l_key.GetValue(regPCName, DefaultPCName);
 						name = (string)l_key.GetValue(regName, DefaultName);
@@ -776,7 +776,7 @@ namespace EventLogMonitor {
 						{
 							RegistryKey l_key2 = l_key.OpenSubKey(regDistList);
 							if(l_key2 == null) {
-								EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(RCPT list)(" + regDistList + ")", EventLogEntryType.Error, 0);
+								EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(RCPT list)(" + regDistList + ")", EventLogEntryType.Error, (int)EventLogIdEnum.RegistryReadError);
 							} else {
 								foreach(string s1 in l_key2.GetValueNames()) {
 									try {
@@ -806,7 +806,7 @@ namespace EventLogMonitor {
 						}
 					}
 				} catch(Exception ex) {
-					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, 1);
+					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error:" + ex.ToString (), EventLogEntryType.Error, (int)EventLogIdEnum.ReadException);
 				}
 				if(l_key != null) {
 					try {
@@ -815,7 +815,7 @@ namespace EventLogMonitor {
 				}
 				if (DistList == null || DistList.Count == 0) {
 					// 送信先がない場合
-					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + ((AlertMethodEnum)AlertMethodEnum.IPMsg).ToString() + ")", EventLogEntryType.Error, 2);
+					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + ((AlertMethodEnum)AlertMethodEnum.IPMsg).ToString() + ")", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
 					bRet = false;
 				}
 			}

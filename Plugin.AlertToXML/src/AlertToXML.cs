@@ -25,7 +25,7 @@ namespace Plugin.AlertToXML
 				if (key == null)
 				{
 					System.Diagnostics.EventLog.WriteEntry("sEventLogMonitor", "RegOpenError (" + RegPath + ")"
-						, System.Diagnostics.EventLogEntryType.Error, 8);
+						, System.Diagnostics.EventLogEntryType.Error, (int)EventLogIdEnum.PluginLoadErrorRegidstry);
 				}
 				else
 				{
@@ -72,7 +72,7 @@ namespace Plugin.AlertToXML
 				catch (System.Exception ex)
 				{
 					System.Diagnostics.EventLog.WriteEntry("sEventLogMonitor", "Error:" + ex.ToString()
-						, System.Diagnostics.EventLogEntryType.Error, 1);
+						, System.Diagnostics.EventLogEntryType.Error, (int)EventLogIdEnum.ReadException);
 				}
 			}
 		}
