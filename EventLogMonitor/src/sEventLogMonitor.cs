@@ -362,7 +362,7 @@ namespace EventLogMonitor {
 			if(str.ToLower() == EventFilterEnum.SimpleFilter.ToString().ToLower()) {
 				RegistryKey l_key = null;
 				try {
-					string keyName = "Software\\sEventLogMonitor\\" + ((EventFilterEnum)EventFilterEnum.SimpleFilter).ToString();
+					string keyName = "Software\\sEventLogMonitor\\" + EventFilterEnum.SimpleFilter.ToString();
 					l_key = Registry.LocalMachine.OpenSubKey(keyName);
 					if(l_key == null) {
 						EventLog.WriteEntry(sEventLogMonitor.sourceName, "No Registry(" + keyName + ")", EventLogEntryType.Error, (int)EventLogIdEnum.RegistryReadError);
@@ -388,7 +388,7 @@ namespace EventLogMonitor {
 				}
 				if (filterList == null || filterList.Count == 0) {
 					// フィルタ条件がない場合
-					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + ((EventFilterEnum)EventFilterEnum.SimpleFilter).ToString() + ")", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
+					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + EventFilterEnum.SimpleFilter.ToString() + ")", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
 					bRet = false;
 				}
 			}
@@ -487,7 +487,7 @@ namespace EventLogMonitor {
 			if(str.Trim().ToLower() == AlertMethodEnum.SMTP.ToString().ToLower()) {
 				RegistryKey l_key = null;
 				try {
-					string keyName = "Software\\sEventLogMonitor\\" + ((AlertMethodEnum)AlertMethodEnum.SMTP).ToString();
+					string keyName = "Software\\sEventLogMonitor\\" + AlertMethodEnum.SMTP.ToString();
 					l_key = Registry.LocalMachine.OpenSubKey(keyName);
 
 					if(l_key == null) {
@@ -610,7 +610,7 @@ namespace EventLogMonitor {
 				}
 				if (DistList == null || DistList.Count == 0) {
 					// 送信先がない場合
-					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + ((AlertMethodEnum)AlertMethodEnum.SMTP).ToString() + ")", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
+					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + AlertMethodEnum.SMTP.ToString() + ")", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
 					bRet = false;
 				}
 			}
@@ -759,7 +759,7 @@ namespace EventLogMonitor {
 				RegistryKey l_key = null;
 
 				try {
-					string keyName = "Software\\sEventLogMonitor\\" + ((AlertMethodEnum)AlertMethodEnum.IPMsg).ToString();
+					string keyName = "Software\\sEventLogMonitor\\" + AlertMethodEnum.IPMsg.ToString();
 					l_key = Registry.LocalMachine.OpenSubKey(keyName);
 
 					if(l_key == null) {
@@ -815,7 +815,7 @@ namespace EventLogMonitor {
 				}
 				if (DistList == null || DistList.Count == 0) {
 					// 送信先がない場合
-					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + ((AlertMethodEnum)AlertMethodEnum.IPMsg).ToString() + ")", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
+					EventLog.WriteEntry(sEventLogMonitor.sourceName, "Error: noArgs (" + AlertMethodEnum.IPMsg.ToString() + ")", EventLogEntryType.Error, (int)EventLogIdEnum.NoArgsList);
 					bRet = false;
 				}
 			}
