@@ -275,11 +275,7 @@ namespace EventLogMonitor {
 						str = "NoDetect";
 						logId = (int)EventLogIdEnum.DetectEventLogThrough;
 					}
-					bool bWriteLog = false;
 					if(IsVerbose) {
-						bWriteLog = true;
-					}
-					if(bWriteLog) {
 						EventLog.WriteEntry(sourceName, str
 							+ "\r\nSource=" + e.Entry.Source + ", EventID=" + e.Entry.InstanceId
 							+ ", Category=" + e.Entry.Category + ", CategoryNumber=" + e.Entry.CategoryNumber,	EventLogEntryType.Information, logId);
@@ -786,8 +782,7 @@ namespace EventLogMonitor {
 												ipmsgPort = DefaultIpMsgPort;
 											}
 
-											IPEndPoint tmpEndpoint = new IPEndPoint (IPAddress.Parse (s1), ipmsgPort);
-											DistList.Add(tmpEndpoint);
+											DistList.Add(new IPEndPoint (IPAddress.Parse (s1), ipmsgPort));
 										}
 									} catch {
 									}
@@ -823,9 +818,9 @@ namespace EventLogMonitor {
 		}
 
 		public override void Message(string str) {
-			string mes = str;
+			string mes;
 			lock(this) {
-				mes = "1:" + (packetNo++) + ":" + name + ":" + pcname + ":532512:" + mes;
+				mes = "1:" + (packetNo++) + ":" + name + ":" + pcname + ":532512:" + str;
 			}
 
 			byte[] hako = System.Text.Encoding.Default.GetBytes(mes);
