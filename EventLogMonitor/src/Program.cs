@@ -163,9 +163,9 @@ namespace EventLogMonitor
         }
 
         /// <summary>
-        /// mode true installs the assembly at iStr; false uninstalls it.
+        /// mode true installs the assembly at assemblyPath; false uninstalls it.
         /// </summary>
-        private static void ServiceInstall(string iStr, bool mode)
+        private static void ServiceInstall(string assemblyPath, bool mode)
         {
             String[] cmdline = null;
             if (mode)
@@ -180,7 +180,7 @@ namespace EventLogMonitor
 
             // The path is always the last argument, e.g. install gives {path} and uninstall gives
             // {"/u", path}.
-            cmdline[cmdline.Length - 1] = iStr;
+            cmdline[cmdline.Length - 1] = assemblyPath;
             System.Configuration.Install.ManagedInstallerClass.InstallHelper(cmdline);
         }
 

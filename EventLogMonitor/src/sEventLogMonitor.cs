@@ -35,7 +35,7 @@ namespace EventLogMonitor {
 		/// <summary>
 		/// 監視対象のイベントログリスト
 		/// </summary>
-		List<string> TagetEventlogList = new List<string>();
+		List<string> TargetEventLogList = new List<string>();
 
 		// IsVerboseがTrueの時はlogに通知に使用したEventIDを出力する。 
 		bool IsVerbose = false;
@@ -92,19 +92,19 @@ namespace EventLogMonitor {
 								foreach(string pluginFile in files) {
 									if(pluginFile.EndsWith(extPlugin)) {
 										try {
-											Assembly SampleAssembly;
-											SampleAssembly = Assembly.LoadFrom (pluginFile);
-											Type[] types = SampleAssembly.GetTypes();
+											Assembly pluginAssembly;
+											pluginAssembly = Assembly.LoadFrom (pluginFile);
+											Type[] types = pluginAssembly.GetTypes();
 											foreach(Type t in types) {
 												try {
 													if (t.IsClass && t.IsPublic && !t.IsAbstract) {
 														if(t.GetInterface(typeof(IAlertMethodImpl).FullName) != null) {
-															AlertPluginList.Add((IAlertMethodImpl)(SampleAssembly.CreateInstance(t.FullName)));
+															AlertPluginList.Add((IAlertMethodImpl)(pluginAssembly.CreateInstance(t.FullName)));
 
 															EventLog.WriteEntry(sourceName, "(AlertMethod)PluginLoad From " + pluginFile, EventLogEntryType.Information, (int)EventLogIdEnum.PluginLoadFromDLL);
 														}
 														if(t.GetInterface(typeof(IEventFilterImpl).FullName) != null) {
-															FilterPluginList.Add((IEventFilterImpl)(SampleAssembly.CreateInstance(t.FullName)));
+															FilterPluginList.Add((IEventFilterImpl)(pluginAssembly.CreateInstance(t.FullName)));
 
 															EventLog.WriteEntry(sourceName, "(EventFilter)PluginLoad From " + pluginFile, EventLogEntryType.Information, (int)EventLogIdEnum.PluginLoadFromDLL);
 														}
@@ -165,7 +165,7 @@ namespace EventLogMonitor {
 						if(valStr != null && valStr != string.Empty && 0<valStr.Length) {
 							string[] splitList = valStr.Split(new char[] {','}, StringSplitOptions.RemoveEmptyEntries);
 							for(int i=0; i<splitList.Length; i++) {
-								TagetEventlogList.Add(splitList[i]);
+								TargetEventLogList.Add(splitList[i]);
 							}
 						}
 
@@ -185,9 +185,9 @@ namespace EventLogMonitor {
 			}
 
 			{
-				if(TagetEventlogList.Count == 0) {
+				if(TargetEventLogList.Count == 0) {
 					// EventLogの取得対象がない場合
-					TagetEventlogList.Add("Application");
+					TargetEventLogList.Add("Application");
 				}
 
 				{
@@ -216,8 +216,8 @@ namespace EventLogMonitor {
 							}
 							configurationStr += "\r\nTargetEventLog\r\n";
 							{
-								for (int i = 0; i < TagetEventlogList.Count; i++) {
-									configurationStr += TagetEventlogList[i] + "\r\n";
+								for (int i = 0; i < TargetEventLogList.Count; i++) {
+									configurationStr += TargetEventLogList[i] + "\r\n";
 								}
 							}
 
@@ -291,16 +291,16 @@ namespace EventLogMonitor {
 			//判定ロジック、通知設定がされてなければイベント登録しない
 			if (0 < AlertList.Count && 0 < EventFilterList.Count) {
 				myEventLogList = new List<EventLog>();
-				for (Int32 i = 0; i < TagetEventlogList.Count; i++) {
+				for (Int32 i = 0; i < TargetEventLogList.Count; i++) {
 					try {
 						EventLog tmpEventLog = new EventLog ();
 						tmpEventLog.MachineName = ".";
-						tmpEventLog.Log = TagetEventlogList[i];
+						tmpEventLog.Log = TargetEventLogList[i];
 						tmpEventLog.EnableRaisingEvents = true;
 						tmpEventLog.EntryWritten += new EntryWrittenEventHandler (EventLog_EntryWritten);
 						myEventLogList.Add(tmpEventLog);
 					} catch {
-						EventLog.WriteEntry(sourceName, "NotFoundEventlog : " + TagetEventlogList[i], EventLogEntryType.Error, (int)EventLogIdEnum.NotFoundEventLog);
+						EventLog.WriteEntry(sourceName, "NotFoundEventlog : " + TargetEventLogList[i], EventLogEntryType.Error, (int)EventLogIdEnum.NotFoundEventLog);
 					}
 				}
 			}
@@ -366,9 +366,9 @@ namespace EventLogMonitor {
 						filterList = new Dictionary<string, long>();
 
 						foreach(string s1 in l_key.GetValueNames()) {
-							long targetEventLog = (int)l_key.GetValue(s1, -1);
-							if(s1 != null && s1 != string.Empty && 0 < s1.Length && -1<targetEventLog) {
-								filterList.Add(s1, targetEventLog);
+							long eventId = (int)l_key.GetValue(s1, -1);
+							if(s1 != null && s1 != string.Empty && 0 < s1.Length && -1<eventId) {
+								filterList.Add(s1, eventId);
 							}
 						}
 
@@ -823,13 +823,13 @@ namespace EventLogMonitor {
 				mes = "1:" + (packetNo++) + ":" + name + ":" + pcname + ":532512:" + str;
 			}
 
-			byte[] hako = System.Text.Encoding.Default.GetBytes(mes);
+			byte[] packet = System.Text.Encoding.Default.GetBytes(mes);
 
 			Task.Factory.StartNew(() => {
 				DistList.AsParallel().ForAll(obj => {
-					using(UdpClient cls = new UdpClient()) {
+					using(UdpClient udpClient = new UdpClient()) {
 						for (Int32 i = 0; i < SendCount; i++) {
-							cls.Send(hako, hako.Length, obj);
+							udpClient.Send(packet, packet.Length, obj);
 						}
 					}
 				});
