@@ -615,7 +615,7 @@ namespace EventLogMonitor {
 		}
 
 		/*********************************
-		５．サーバー認証ファイルが無い場合も含め常にサーバを信用する
+		サーバー認証ファイルが無い場合も含め常にサーバを信用する
 		*********************************/
 		static bool RemoteCertificateValidationCallbackNone(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) {
 			return true;
